@@ -22,6 +22,7 @@ internal static class SetupProgram
     static int Main(string[] args)
     {
         bool silent = Array.Exists(args, a => a.Equals("/S", StringComparison.OrdinalIgnoreCase));
+        Installer.Test = Array.Exists(args, a => a.Equals("/test", StringComparison.OrdinalIgnoreCase));
         // The copied uninstaller is named Desinstalar.exe, so launching it by that name implies
         // /uninstall even when the registry UninstallString passes no arguments.
         bool uninstall = Array.Exists(args, a => a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase))
