@@ -128,4 +128,35 @@ public class AppTests
             Assert.Contains("\"end\":\"error\"", app.WaitFor("\"state\":\"closed\"", at).Substring(at));
         }
     }
+
+    [Fact]
+    public void BrowserCrashReloadsThePageAndLogsTheError()
+    {
+        using (var app = new App())
+        {
+            app.Send("CRASH");
+            app.WaitFor("reload https://app.bellezo/index.html");
+            Assert.Contains("WebView2 ProcessFailed: BrowserProcessExited", File.ReadAllText(Path.Combine(App.DataDir, "erros.log")));
+        }
+    }
+
+    [Fact]
+    public void RemoteKeysPauseUnlessLocked()
+    {
+        using (var app = new App())
+        {
+            app.Send("{\"cmd\":\"mpv\",\"url\":\"av://lavfi:testsrc=duration=30\",\"title\":\"T\"}");
+            app.WaitFor("\"state\":\"playing\"");
+            var ovl = (MpvOverlay)typeof(MainForm).GetField("mpvOvl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(app.Form);
+            app.Send("{\"cmd\":\"mpvKey\",\"k\":\"pause\"}");
+            app.Pump(() => ovl.Paused, 5000, "not paused");
+            ovl.Locked = true;
+            app.Send("{\"cmd\":\"mpvKey\",\"k\":\"pause\"}");
+            app.Send("{\"cmd\":\"clip\"}");
+            app.WaitFor("\"ev\":\"clip\"");
+            System.Threading.Thread.Sleep(500);
+            Application.DoEvents();
+            Assert.True(ovl.Paused);
+        }
+    }
 }
