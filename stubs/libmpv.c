@@ -6,12 +6,13 @@
 #include <dlfcn.h>
 #include <stddef.h>
 
+int mpv_set_option_string(void *h, const char *name, const char *value);
+
 void *mpv_create(void)
 {
     void *lib = dlopen("libmpv.so.2", RTLD_NOW);
     void *(*create)(void) = lib ? (void *(*)(void))dlsym(lib, "mpv_create") : NULL;
-    int (*set)(void *, const char *, const char *) = lib ? (int (*)(void *, const char *, const char *))dlsym(lib, "mpv_set_option_string") : NULL;
-    void *h = create && set ? create() : NULL;
-    if (h) set(h, "vo", "x11");
+    void *h = create ? create() : NULL;
+    if (h) mpv_set_option_string(h, "vo", "x11");
     return h;
 }

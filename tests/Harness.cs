@@ -23,19 +23,18 @@ sealed class App : IDisposable
     static App()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
-        Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "none");
     }
 
     public App()
     {
         Console.SetIn(input);
-        Console.SetOut(TextWriter.Synchronized(output));
+        Console.SetOut(output);     // written on the form's thread, which is the test's
         Form = new MainForm();
         Form.Show();
         WaitFor("navigate ");
     }
 
-    public string Output { get { lock (output) return output.ToString(); } }
+    public string Output { get { return output.ToString(); } }
 
     public void Send(string line) { input.Queue.Add(line); }
 

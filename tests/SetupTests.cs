@@ -21,7 +21,6 @@ public class SetupTests
     [Fact]
     public void TestInstallExtractsThePayloadWithoutRegistryAndUninstallRemovesIt()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", App.Home);
         Installer.Test = true;
         string dir = NewDir();
         var steps = new List<KeyValuePair<double, string>>();

@@ -14,7 +14,7 @@ using Microsoft.Web.WebView2.WinForms;
 // the voice shortcut, fullscreen and opening links in the external browser.
 partial class MainForm : Form
 {
-    static readonly double[] Speeds = new double[] { 1.0, 1.25, 1.5, 2.0, 0.5, 0.75 };
+    internal static readonly double[] Speeds = new double[] { 1.0, 1.25, 1.5, 2.0, 0.5, 0.75 };
 
     readonly WebView2 web = new WebView2();
     string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxlaVo");
