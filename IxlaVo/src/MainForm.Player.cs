@@ -51,15 +51,15 @@ partial class MainForm
         {
             beforeMiniState = WindowState;
             beforeMiniBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
-            float S;
-            using (var g = CreateGraphics()) S = g.DpiX / 96f;
+            float scale;
+            using (var g = CreateGraphics()) scale = g.DpiX / 96f;
             Rectangle wa = Screen.FromControl(this).WorkingArea;
-            int w = (int)(480 * S), h = (int)(270 * S);
+            int w = (int)(480 * scale), h = (int)(270 * scale);
             WindowState = FormWindowState.Normal;
             FormBorderStyle = FormBorderStyle.None;
             MinimumSize = Size.Empty;
             TopMost = true;
-            Bounds = new Rectangle(wa.Right - w - (int)(20 * S), wa.Bottom - h - (int)(20 * S), w, h);
+            Bounds = new Rectangle(wa.Right - w - (int)(20 * scale), wa.Bottom - h - (int)(20 * scale), w, h);
         }
         else
         {
@@ -90,7 +90,7 @@ partial class MainForm
         full = on;
         if (on)
         {
-            before = WindowState;
+            beforeFullState = WindowState;
             FormBorderStyle = FormBorderStyle.None;
             WindowState = FormWindowState.Normal;
             WindowState = FormWindowState.Maximized;
@@ -98,7 +98,7 @@ partial class MainForm
         else
         {
             FormBorderStyle = FormBorderStyle.Sizable;
-            WindowState = before;
+            WindowState = beforeFullState;
         }
         if (mpvOvl != null) { mpvOvl.Full = on; MpvPlaceOverlay(); }
         if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsString(on ? "fullscreen:1" : "fullscreen:0");
@@ -269,7 +269,7 @@ partial class MainForm
         opt("ytdl", "no");
         opt("alang", "pt,por,pob,pt-BR");
         opt("slang", "pt,por,pob,pt-BR");
-        opt("user-agent", "IxlaVo/1.7.5 (Windows)");
+        opt("user-agent", "IxlaVo/" + Program.Version + " (Windows)");
         opt("http-header-fields", "X-Device-Id: " + deviceId);
         opt("force-media-title", string.IsNullOrEmpty(sub) ? title : title + " · " + sub);
         if (start > 5) opt("start", ((int)start).ToString());
@@ -495,13 +495,13 @@ partial class MainForm
                 if (items is System.Collections.IEnumerable)
                     foreach (object it in (System.Collections.IEnumerable)items)
                     {
-                        var id = it as System.Collections.Generic.Dictionary<string, object>;
-                        if (id == null) continue;
+                        var ep = it as System.Collections.Generic.Dictionary<string, object>;
+                        if (ep == null) continue;
                         object v;
-                        list.Add(new EpItem { Id = Convert.ToString(id["id"]), Title = Convert.ToString(id["t"]),
-                            Img = id.TryGetValue("img", out v) ? Convert.ToString(v) : "",
-                            Prog = id.TryGetValue("p", out v) && v != null ? Convert.ToDouble(v) : 0,
-                            Seen = id.TryGetValue("w", out v) && v is bool && (bool)v });
+                        list.Add(new EpItem { Id = Convert.ToString(ep["id"]), Title = Convert.ToString(ep["t"]),
+                            Img = ep.TryGetValue("img", out v) ? Convert.ToString(v) : "",
+                            Prog = ep.TryGetValue("p", out v) && v != null ? Convert.ToDouble(v) : 0,
+                            Seen = ep.TryGetValue("w", out v) && v is bool && (bool)v });
                     }
                 mpvOvl.Seasons.Add(new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<EpItem>>(Convert.ToString(sd["n"]), list));
             }
@@ -545,8 +545,8 @@ partial class MainForm
         Rectangle r = mpvBox.RectangleToScreen(mpvBox.ClientRectangle);
         // The controls scale with the window, tracking the video height between
         // 0.8× and 1× the screen scale.
-        float S; using (var g = CreateGraphics()) S = g.DpiX / 96f; // real screen scale (125%/150%/200%), not a guess from the size
-        mpvOvl.UiScale = mini ? S * 0.7f : S * Math.Max(0.8f, Math.Min(1f, r.Height / S / 760f));
+        float scale; using (var g = CreateGraphics()) scale = g.DpiX / 96f; // real screen scale (125%/150%/200%), not a guess from the size
+        mpvOvl.UiScale = mini ? scale * 0.7f : scale * Math.Max(0.8f, Math.Min(1f, r.Height / scale / 760f));
         mpvOvl.ShowCtl = mpvCtlOn;
         mpvOvl.Full = full;
         if (mpvOvl.Bounds != r) mpvOvl.Bounds = r;

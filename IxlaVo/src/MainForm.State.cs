@@ -69,7 +69,7 @@ partial class MainForm
 
     // ---- the device header on the web view's outgoing http(s) requests ----
 
-    void OnWebExtra(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+    void OnWebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e)
     {
         string u = e.Request.Uri;
         if (u.StartsWith("http") && u.IndexOf("bellezo", StringComparison.OrdinalIgnoreCase) < 0)

@@ -22,7 +22,7 @@ partial class MainForm : Form
     Dictionary<string, string> state;
     string deviceId, mac, key;
     bool full;
-    FormWindowState before = FormWindowState.Maximized;
+    FormWindowState beforeFullState = FormWindowState.Maximized;
     bool mini;
     Rectangle beforeMiniBounds;
     FormWindowState beforeMiniState;
@@ -56,12 +56,12 @@ partial class MainForm : Form
 
     async System.Threading.Tasks.Task Start()
     {
-        var mopts = new CoreWebView2EnvironmentOptions("--disable-web-security --allow-running-insecure-content --autoplay-policy=no-user-gesture-required --disable-features=BlockInsecurePrivateNetworkRequests,PrivateNetworkAccessRespectPreflightResults");
-        var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(dataDir, "webview"), mopts);
+        var options = new CoreWebView2EnvironmentOptions("--disable-web-security --allow-running-insecure-content --autoplay-policy=no-user-gesture-required --disable-features=BlockInsecurePrivateNetworkRequests,PrivateNetworkAccessRespectPreflightResults");
+        var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(dataDir, "webview"), options);
         await web.EnsureCoreWebView2Async(env);
         var core = web.CoreWebView2;
 
-        core.Settings.UserAgent = "IxlaVo/1.7.5 (Windows)";
+        core.Settings.UserAgent = "IxlaVo/" + Program.Version + " (Windows)";
         core.Settings.AreDevToolsEnabled = Environment.GetEnvironmentVariable("ASTRO_DEVTOOLS") == "1";
         core.Settings.AreDefaultContextMenusEnabled = false;
         core.Settings.IsStatusBarEnabled = false;
@@ -69,10 +69,10 @@ partial class MainForm : Form
         core.Settings.AreBrowserAcceleratorKeysEnabled = false;
 
         // Serve the player itself as a real origin so localStorage/fetch behave like in a browser.
-        string web_ = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web");
-        core.SetVirtualHostNameToFolderMapping("app.bellezo", web_, CoreWebView2HostResourceAccessKind.Allow);
+        string webFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web");
+        core.SetVirtualHostNameToFolderMapping("app.bellezo", webFolder, CoreWebView2HostResourceAccessKind.Allow);
         core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-        core.WebResourceRequested += OnWebExtra;
+        core.WebResourceRequested += OnWebResourceRequested;
         core.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; OpenExternal(e.Uri); };
         core.ContainsFullScreenElementChanged += delegate { SetFull(core.ContainsFullScreenElement); };
         core.WebMessageReceived += OnMessage;
@@ -81,7 +81,7 @@ partial class MainForm : Form
         // Injected before any page script runs.
         var bootstrap = new Dictionary<string, object>
         {
-            { "device", new Dictionary<string, string> { { "id", deviceId }, { "mac", mac }, { "key", key }, { "version", "1.7.5" }, { "mpv", File.Exists(MpvDll) ? "1" : "0" } } },
+            { "device", new Dictionary<string, string> { { "id", deviceId }, { "mac", mac }, { "key", key }, { "version", Program.Version }, { "mpv", File.Exists(MpvDll) ? "1" : "0" } } },
             { "state", state },
         };
         await core.AddScriptToExecuteOnDocumentCreatedAsync("window.__astro = " + json.Serialize(bootstrap) + ";");
