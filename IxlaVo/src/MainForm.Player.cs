@@ -1,9 +1,13 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 // The native player: an mpv surface embedded in the window, with its own on-screen
 // controls (overlay window). The C# side owns decoding, track switching and resume,
@@ -104,13 +108,13 @@ partial class MainForm
         if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsString(on ? "fullscreen:1" : "fullscreen:0");
     }
 
-    void PostJs(System.Collections.Generic.Dictionary<string, object> msg)
+    void PostJs(Dictionary<string, object> msg)
     {
         if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(msg));
     }
 
     // ---- libmpv, embedded by window handle into a panel of our own ----
-    static string MpvDll { get { return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libmpv-2.dll"); } }
+    static string MpvDll { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libmpv-2.dll"); } }
 
     [DllImport("libmpv-2.dll", CallingConvention = CallingConvention.Cdecl)] static extern IntPtr mpv_create();
     [DllImport("libmpv-2.dll", CallingConvention = CallingConvention.Cdecl)] static extern int mpv_initialize(IntPtr h);
@@ -148,7 +152,7 @@ partial class MainForm
         return n ?? (!string.IsNullOrEmpty(title) ? title : (lang != "" ? lang.ToUpperInvariant() : "Faixa " + MpvProp("current-tracks/" + type + "/id")));
     }
 
-    static byte[] Utf8(string s) { return System.Text.Encoding.UTF8.GetBytes(s + "\0"); }
+    static byte[] Utf8(string s) { return Encoding.UTF8.GetBytes(s + "\0"); }
     static string FromUtf8(IntPtr p)
     {
         if (p == IntPtr.Zero) return null;
@@ -156,7 +160,7 @@ partial class MainForm
         while (Marshal.ReadByte(p, n) != 0) n++;
         byte[] b = new byte[n];
         Marshal.Copy(p, b, 0, n);
-        return System.Text.Encoding.UTF8.GetString(b);
+        return Encoding.UTF8.GetString(b);
     }
 
     static void MpvCmd(IntPtr h, params string[] args)
@@ -181,7 +185,7 @@ partial class MainForm
 
     void MpvOpen(string url, string title, double start, bool live, string sub, string next)
     {
-        if (string.IsNullOrEmpty(url) || !System.IO.File.Exists(MpvDll))
+        if (string.IsNullOrEmpty(url) || !File.Exists(MpvDll))
         {
             mpvEnd = "error";
             PostJs(MpvState("closed"));
@@ -192,13 +196,13 @@ partial class MainForm
         // The video surface (a plain panel) lives on the form; the overlay is a window of its own.
         if (mpvBox == null)
         {
-            mpvBox = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.Black };
-            mpvVideo = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.Black };
+            mpvBox = new Panel { Dock = DockStyle.Fill, BackColor = Color.Black };
+            mpvVideo = new Panel { Dock = DockStyle.Fill, BackColor = Color.Black };
             mpvBox.Controls.Add(mpvVideo);
             Controls.Add(mpvBox);
-            mpvOvl = new MpvOverlay(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
+            mpvOvl = new MpvOverlay(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
             mpvOvl.OnAction = MpvAction;
-            mpvOvl.OnSeek = (f) => MpvCmd(mpvH, "seek", (f * 100).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), "absolute-percent");
+            mpvOvl.OnSeek = (f) => MpvCmd(mpvH, "seek", (f * 100).ToString("0.###", CultureInfo.InvariantCulture), "absolute-percent");
             mpvOvl.OnActivity = () => MpvShowCtl(true);
             mpvOvl.Tracks = MpvTrackList;
             mpvTimer.Tick += (s, e) => MpvTick();
@@ -246,10 +250,10 @@ partial class MainForm
             return;
         }
 
-        string inputConf = System.IO.Path.Combine(dataDir, "mpv-input.conf");
-        System.IO.File.WriteAllText(inputConf, MpvInput);
-        var opts = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
-        Action<string, string> opt = (k, v) => opts.Add(new System.Collections.Generic.KeyValuePair<string, string>(k, v));
+        string inputConf = Path.Combine(dataDir, "mpv-input.conf");
+        File.WriteAllText(inputConf, MpvInput);
+        var opts = new List<KeyValuePair<string, string>>();
+        Action<string, string> opt = (k, v) => opts.Add(new KeyValuePair<string, string>(k, v));
         opt("wid", mpvVideo.Handle.ToInt64().ToString());
         opt("osc", "no");                 // its own OSD/controls are disabled: we draw ours
         opt("osd-bar", "no");             //   (also removed the dark bands above the image)
@@ -409,19 +413,19 @@ partial class MainForm
         else if (a == "fwd") MpvCmd(mpvH, "seek", "10");
         else if (a == "prev" || a == "next")
         {
-            if (mpvOvl.Live) PostJs(new System.Collections.Generic.Dictionary<string, object> { { "ev", "mpvNav" }, { "d", a == "next" ? 1 : -1 } });
+            if (mpvOvl.Live) PostJs(new Dictionary<string, object> { { "ev", "mpvNav" }, { "d", a == "next" ? 1 : -1 } });
             else if (a == "prev") MpvCmd(mpvH, "seek", "0", "absolute");
-            else if (mpvOvl.NextLabel != "") PostJs(new System.Collections.Generic.Dictionary<string, object> { { "ev", "mpvNext" } });
+            else if (mpvOvl.NextLabel != "") PostJs(new Dictionary<string, object> { { "ev", "mpvNext" } });
         }
         else if (a == "nextgo")
         {
-            if (mpvOvl.NextLabel != "") PostJs(new System.Collections.Generic.Dictionary<string, object> { { "ev", "mpvNext" } });
+            if (mpvOvl.NextLabel != "") PostJs(new Dictionary<string, object> { { "ev", "mpvNext" } });
         }
         else if (a == "nextoff")
         {
             mpvOvl.NextOff = true;
             mpvOvl.NextLabel = "";
-            PostJs(new System.Collections.Generic.Dictionary<string, object> { { "ev", "mpvNextOff" } });
+            PostJs(new Dictionary<string, object> { { "ev", "mpvNextOff" } });
             MpvPlaceOverlay();
         }
         else if (a == "volup" || a == "voldown")
@@ -452,7 +456,7 @@ partial class MainForm
         {
             int i = Array.IndexOf(Speeds, mpvOvl.Speed);
             mpvOvl.Speed = Speeds[(i + 1) % Speeds.Length];
-            MpvCmd(mpvH, "set", "speed", mpvOvl.Speed.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            MpvCmd(mpvH, "set", "speed", mpvOvl.Speed.ToString(CultureInfo.InvariantCulture));
         }
         else if (a == "fs") SetFull(!full);
         else if (a == "pip") SetMini(!mini);
@@ -460,12 +464,12 @@ partial class MainForm
         else if (a == "drag") DragWindow();
         else if (a.StartsWith("spd:"))
         {
-            mpvOvl.Speed = double.Parse(a.Substring(4), System.Globalization.CultureInfo.InvariantCulture);
+            mpvOvl.Speed = double.Parse(a.Substring(4), CultureInfo.InvariantCulture);
             MpvCmd(mpvH, "set", "speed", a.Substring(4));
         }
         else if (a.StartsWith("aud:")) MpvCmd(mpvH, "set", "aid", a.Substring(4));
         else if (a.StartsWith("sub:")) MpvCmd(mpvH, "set", "sid", a.Substring(4));
-        else if (a.StartsWith("ep:")) PostJs(new System.Collections.Generic.Dictionary<string, object> { { "ev", "mpvEp" }, { "id", a.Substring(3) } });
+        else if (a.StartsWith("ep:")) PostJs(new Dictionary<string, object> { { "ev", "mpvEp" }, { "id", a.Substring(3) } });
         else if (a == "fit")
         {
             mpvFit = (mpvFit + 1) % 3;
@@ -476,26 +480,26 @@ partial class MainForm
     }
 
     // The row of series or seasons sent with the open.
-    void MpvSeriesInfo(System.Collections.Generic.Dictionary<string, object> m)
+    void MpvSeriesInfo(Dictionary<string, object> m)
     {
         if (mpvOvl == null) return;
-        mpvOvl.Labels = new System.Collections.Generic.Dictionary<string, string>();
+        mpvOvl.Labels = new Dictionary<string, string>();
         object lab;
-        if (m.TryGetValue("lab", out lab) && lab is System.Collections.Generic.Dictionary<string, object>)
-            foreach (var kv in (System.Collections.Generic.Dictionary<string, object>)lab) mpvOvl.Labels[kv.Key] = kv.Value as string;
-        mpvOvl.Seasons = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<EpItem>>>();
+        if (m.TryGetValue("lab", out lab) && lab is Dictionary<string, object>)
+            foreach (var kv in (Dictionary<string, object>)lab) mpvOvl.Labels[kv.Key] = kv.Value as string;
+        mpvOvl.Seasons = new List<KeyValuePair<string, List<EpItem>>>();
         object eps;
-        if (m.TryGetValue("eps", out eps) && eps is System.Collections.IEnumerable)
-            foreach (object s in (System.Collections.IEnumerable)eps)
+        if (m.TryGetValue("eps", out eps) && eps is IEnumerable)
+            foreach (object s in (IEnumerable)eps)
             {
-                var sd = s as System.Collections.Generic.Dictionary<string, object>;
+                var sd = s as Dictionary<string, object>;
                 if (sd == null) continue;
-                var list = new System.Collections.Generic.List<EpItem>();
+                var list = new List<EpItem>();
                 object items; sd.TryGetValue("eps", out items);
-                if (items is System.Collections.IEnumerable)
-                    foreach (object it in (System.Collections.IEnumerable)items)
+                if (items is IEnumerable)
+                    foreach (object it in (IEnumerable)items)
                     {
-                        var ep = it as System.Collections.Generic.Dictionary<string, object>;
+                        var ep = it as Dictionary<string, object>;
                         if (ep == null) continue;
                         object v;
                         list.Add(new EpItem { Id = Convert.ToString(ep["id"]), Title = Convert.ToString(ep["t"]),
@@ -503,16 +507,16 @@ partial class MainForm
                             Prog = ep.TryGetValue("p", out v) && v != null ? Convert.ToDouble(v) : 0,
                             Seen = ep.TryGetValue("w", out v) && v is bool && (bool)v });
                     }
-                mpvOvl.Seasons.Add(new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<EpItem>>(Convert.ToString(sd["n"]), list));
+                mpvOvl.Seasons.Add(new KeyValuePair<string, List<EpItem>>(Convert.ToString(sd["n"]), list));
             }
         mpvOvl.CurrentEp = m.TryGetValue("cur", out eps) ? Convert.ToString(eps) : "";
         mpvOvl.Dirty = true;
     }
 
     // The panel's track menus, built from mpv's own track list: [id, name, selected].
-    System.Collections.Generic.List<string[]> MpvTrackList(string type)
+    List<string[]> MpvTrackList(string type)
     {
-        var list = new System.Collections.Generic.List<string[]>();
+        var list = new List<string[]>();
         int count; int.TryParse(MpvProp("track-list/count") ?? "0", out count);
         int n = 0;
         for (int i = 0; i < count; i++)
@@ -583,9 +587,9 @@ partial class MainForm
         if ((mpvCtlOn || mpvCard) && mpvOvl.Dirty) mpvOvl.Render();
     }
 
-    System.Collections.Generic.Dictionary<string, object> MpvState(string state)
+    Dictionary<string, object> MpvState(string state)
     {
-        return new System.Collections.Generic.Dictionary<string, object>
+        return new Dictionary<string, object>
         {
             { "ev", "mpv" }, { "state", state }, { "user", mpvUser }, { "end", mpvEnd ?? "" },
             { "pos", mpvPos }, { "dur", mpvDur },

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -18,7 +20,7 @@ partial class MainForm : Form
 
     readonly WebView2 web = new WebView2();
     string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxlaVo");
-    readonly System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+    readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     Dictionary<string, string> state;
     string deviceId, mac, key;
     bool full;
@@ -54,7 +56,7 @@ partial class MainForm : Form
         Load += async delegate { await Start(); };
     }
 
-    async System.Threading.Tasks.Task Start()
+    async Task Start()
     {
         var options = new CoreWebView2EnvironmentOptions("--disable-web-security --allow-running-insecure-content --autoplay-policy=no-user-gesture-required --disable-features=BlockInsecurePrivateNetworkRequests,PrivateNetworkAccessRespectPreflightResults");
         var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(dataDir, "webview"), options);
