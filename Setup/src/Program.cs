@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 internal static class SetupProgram
@@ -15,7 +18,7 @@ internal static class SetupProgram
     /// </summary>
     public const string UninstKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\IxlaVo";
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     static extern bool SetProcessDPIAware();
 
     [STAThread]
@@ -26,7 +29,7 @@ internal static class SetupProgram
         // The copied uninstaller is named Desinstalar.exe, so launching it by that name implies
         // /uninstall even when the registry UninstallString passes no arguments.
         bool uninstall = Array.Exists(args, a => a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase))
-                         || System.IO.Path.GetFileNameWithoutExtension(Application.ExecutablePath).Equals("Desinstalar", StringComparison.OrdinalIgnoreCase);
+                         || Path.GetFileNameWithoutExtension(Application.ExecutablePath).Equals("Desinstalar", StringComparison.OrdinalIgnoreCase);
         string dirArg = null;
         foreach (string a in args)
         {
@@ -54,14 +57,14 @@ internal static class SetupProgram
             // copia de si mesmo para TEMP e relanca de la, para liberar o proprio
             // executavel que esta rodando e apagar a pasta de instalacao
             string self = Application.ExecutablePath;
-            string dir = System.IO.Path.GetDirectoryName(self);
-            string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "IxlaVo-Desinstalar.exe");
+            string dir = Path.GetDirectoryName(self);
+            string temp = Path.Combine(Path.GetTempPath(), "IxlaVo-Desinstalar.exe");
             try
             {
                 // Overwrite is allowed so a leftover copy from an earlier uninstall does not block
                 // the relaunch.
-                System.IO.File.Copy(self, temp, true);
-                System.Diagnostics.Process.Start(temp, "/uninstall \"/dir=" + dir + "\"");
+                File.Copy(self, temp, true);
+                Process.Start(temp, "/uninstall \"/dir=" + dir + "\"");
                 return 0;
             }
             catch (Exception) { dirArg = dir; }
