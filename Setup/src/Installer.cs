@@ -96,8 +96,8 @@ internal static class Installer
                         try { e.ExtractToFile(dest, true); break; }
                         catch (IOException) { if (tries > 20) throw; Thread.Sleep(250); }
                     }
-                    // Progress spans 0.05 to 0.90 over all entries; entry 10 of 20 reports 0.05 +
-                    // 0.85 * 10 / 20 = 0.475. Directory entries advance i but do not report.
+                    // Progress spans 0.05 to 0.90 over all entries; directory entries advance i
+                    // but do not report.
                     report(0.05 + 0.85 * i / n, "Copiando arquivos…");
                 }
             }
@@ -130,8 +130,7 @@ internal static class Installer
                 k.SetValue("UninstallString", "\"" + Path.Combine(dir, "Desinstalar.exe") + "\"");
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-                // EstimatedSize is in KB; a 52,428,800-byte folder is stored as 51200. Any failure
-                // only leaves the value out.
+                // EstimatedSize is in KB; any failure only leaves the value out.
                 try { k.SetValue("EstimatedSize", (int)(DirSize(dir) / 1024), RegistryValueKind.DWord); } catch (Exception) { }
             }
         }
